@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the program on the SoftHSM card in CARD_DIR (default ./card), made by stubs/make-card.sh
 # with label "card", PIN 1234 and a certificate for "Test Signer", "Test Org" when it holds no
-# token yet, linked as asepkcs.dll only (MODULES as in make-card.sh), so each card shows once. No arguments: the card window (on $DISPLAY). 19 arguments: sign (see README.md).
+# token yet, linked as asepkcs.dll only (MODULES as in make-card.sh), so each card shows once.
+# No arguments: the card window (on $DISPLAY). 19 arguments: sign (see README.md).
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
 card=${CARD_DIR:-$here/card}

@@ -434,6 +434,8 @@ namespace ZalmeTra
                 {
                     SmartCard card = new SmartCard();
                     slot = slot1;
+                    // Each token is judged by its own certificates.
+                    certificateCollection.Clear();
                     try
                     {
                         // Open PKCS#11 session 
@@ -511,9 +513,7 @@ namespace ZalmeTra
                                 }
                                 certificateCollection.Add(new X509Certificate2(CertificateByteArray));
                             }
-                            // certificateCollection is shared by all slots and never cleared. Once
-                            // any earlier token held a certificate, later tokens are added even if
-                            // they hold none.
+                            // A token that holds no certificate is left out.
                             if (certificateCollection.Count == 0) continue;
                         }
                     }
@@ -572,6 +572,7 @@ namespace ZalmeTra
                                 objectAttributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
                                 objectAttributes.Add(new ObjectAttribute(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
 
+                                certificateCollection.Clear();
                                 foreach (ObjectHandle certificateHandle in session.FindAllObjects(objectAttributes))
                                 {
                                     List<Net.Pkcs11Interop.Common.CKA> CertToSelect = new List<Net.Pkcs11Interop.Common.CKA>();
@@ -583,9 +584,8 @@ namespace ZalmeTra
 
                                     certificateCollection.Add(new X509Certificate2(CertificateByteArray));
                                 }
-                                // certificateCollection grows across tokens, so [0] is always the
-                                // first certificate found on any token, not necessarily one from
-                                // this token.
+                                // certificateCollection holds this token's certificates only, so
+                                // [0] is the first certificate of this token.
                                 if (certificateCollection.Count == 0) continue;
                                 if (sCert.Length == 0 || certificateCollection[0].GetNameInfo(X509NameType.DnsName, false) == sCert)
                                 {
@@ -673,7 +673,7 @@ namespace ZalmeTra
                                     catch (Exception ex)
                                     {
                                         // The card cannot be accessed because the wrong PIN was presented
-                                        if (Marshal.GetHRForException(ex) == -2146434965) 
+                                        if (ex is Pkcs11Exception && ((Pkcs11Exception)ex).RV == CKR.CKR_PIN_INCORRECT)
                                         {
                                             StreamWriter sw = File.CreateText(localFile);
                                             sw.WriteLine(ProtectRejectedPin(_smartCardPin));

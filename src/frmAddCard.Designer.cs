@@ -42,12 +42,14 @@ namespace ZalmeTra
             // 
             this.tabCards.Controls.Add(this.tabPage1);
             this.tabCards.Controls.Add(this.tabPage2);
+            this.tabCards.DrawMode = System.Windows.Forms.TabDrawMode.OwnerDrawFixed;
             this.tabCards.Location = new System.Drawing.Point(18, 18);
             this.tabCards.Margin = new System.Windows.Forms.Padding(4, 5, 4, 5);
             this.tabCards.Name = "tabCards";
             this.tabCards.SelectedIndex = 0;
             this.tabCards.Size = new System.Drawing.Size(964, 503);
             this.tabCards.TabIndex = 0;
+            this.tabCards.DrawItem += new System.Windows.Forms.DrawItemEventHandler(this.tabControl1_DrawItem);
             // 
             // tabPage1
             // 

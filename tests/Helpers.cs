@@ -46,7 +46,7 @@ namespace ZalmeTra.Tests
         {
             var psi = new ProcessStartInfo("softhsm2-util", "--show-slots");
             psi.EnvironmentVariables["SOFTHSM2_CONF"] = Path.Combine(dir, "softhsm2.conf");
-            return Regex.Matches(Exec(psi).Item2, @"Serial number:\s+(\S+)").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
+            return Regex.Matches(Exec(psi).Item2, @"Serial number:[ \t]+(\S+)").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
         }
 
         /// <summary>Runs a copy of the built exe on the card in cardDir: exit code, output, exe folder.</summary>
@@ -71,7 +71,7 @@ namespace ZalmeTra.Tests
             return new[] { pdf, serial, pin, visible, "50", "100", "200", "60", relative, "0", page, "Approval", "Zagreb", "info@example.com", "Test Signer", "1", image, imageView, "30000" };
         }
 
-        static Tuple<int, string> Exec(ProcessStartInfo psi)
+        internal static Tuple<int, string> Exec(ProcessStartInfo psi)
         {
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
@@ -85,7 +85,7 @@ namespace ZalmeTra.Tests
             }
         }
 
-        static string Quote(params string[] args)
+        internal static string Quote(params string[] args)
         {
             return string.Join(" ", args.Select(a => "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""));
         }
