@@ -25,7 +25,7 @@ if [ -n "$cn" ]; then
     rm -rf "$tmp"
 fi
 rm -rf "$dir/lib" && mkdir "$dir/lib"
-for name in ${MODULES:-asepkcs.dll eTPKCS11.dll}; do
+for name in ${MODULES-asepkcs.dll eTPKCS11.dll}; do
     ln -s $module "$dir/lib/c:\\Windows\\System32\\$name"
 done
 softhsm2-util --show-slots | awk -v l="$label" '$1 == "Serial" {s=$3} $1 == "Label:" && $2 == l {print s}' | tail -n 1

@@ -53,10 +53,16 @@ namespace ZalmeTra.Tests
         public static Tuple<int, string, string> Run(string cardDir, params string[] args)
         {
             string exeDir = NewDir();
-            foreach (string f in Directory.GetFiles(Root + "/bin/Debug/net48"))
+            foreach (string f in Directory.GetFiles(Root + "/bin/Debug/net48").Where(f => !f.EndsWith(".log") && !f.EndsWith(".txt")))
             {
                 File.Copy(f, Path.Combine(exeDir, Path.GetFileName(f)));
             }
+            return RunIn(exeDir, cardDir, args);
+        }
+
+        /// <summary>Runs the exe again in the folder of an earlier run.</summary>
+        public static Tuple<int, string, string> RunIn(string exeDir, string cardDir, params string[] args)
+        {
             var psi = new ProcessStartInfo("mono", Quote(new[] { Path.Combine(exeDir, "ZalmeTra.exe") }.Concat(args).ToArray()));
             psi.EnvironmentVariables["SOFTHSM2_CONF"] = Path.Combine(cardDir, "softhsm2.conf");
             psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(cardDir, "lib");
@@ -65,10 +71,10 @@ namespace ZalmeTra.Tests
             return Tuple.Create(r.Item1, r.Item2, exeDir);
         }
 
-        /// <summary>The 19 arguments of the sign command, visible box at 50,100 of 200x60 on page 1.</summary>
+        /// <summary>The 19 arguments of the sign command, visible box at 50,100 of 200x50 on page 1.</summary>
         public static string[] SignArgs(string pdf, string serial, string pin = "1234", string visible = "1", string page = "1", string image = "", string imageView = "0", string relative = "0")
         {
-            return new[] { pdf, serial, pin, visible, "50", "100", "200", "60", relative, "0", page, "Approval", "Zagreb", "info@example.com", "Test Signer", "1", image, imageView, "30000" };
+            return new[] { pdf, serial, pin, visible, "50", "100", "200", "50", relative, "0", page, "Approval", "Zagreb", "info@example.com", "Test Signer", "1", image, imageView, "30000" };
         }
 
         internal static Tuple<int, string> Exec(ProcessStartInfo psi)
@@ -116,6 +122,20 @@ namespace ZalmeTra.Tests
             X509Certificate bc = new X509CertificateParser().ReadCertificate(cert.RawData);
             SignerInformation signer = signed.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
             return signer.Verify(bc) && signed.GetCertificates("Collection").GetMatches(null).Cast<X509Certificate>().Single().Equals(bc);
+        }
+
+        /// <summary>Whether the pixel at x, y (points from the upper left) of page (1-based) is red.</summary>
+        public static bool IsRed(string pdf, int page, int x, int y)
+        {
+            string p = page.ToString();
+            var psi = new ProcessStartInfo("sh", "-c \"pdftoppm -r 72 -f " + p + " -l " + p + $" -x {x} -y {y} -W 1 -H 1 '{pdf}' | od -An -tu1\"");
+            int[] rgb = Exec(psi).Item2.Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries).Reverse().Take(3).Reverse().Select(int.Parse).ToArray();
+            return rgb[0] > 200 && rgb[1] < 80 && rgb[2] < 80;
+        }
+
+        public static string Text(string pdf, int page)
+        {
+            return Exec(new ProcessStartInfo("pdftotext", $"-f {page} -l {page} \"{pdf}\" -")).Item2;
         }
 
         /// <summary>The /Rect of every signature widget, by page (1-based).</summary>
