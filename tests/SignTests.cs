@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -96,22 +97,16 @@ namespace ZalmeTra.Tests
             string card = Card.NewDir();
             string serial = Card.Make(card, "card", "1234", "Test Signer", "Test Org");
             string pdf = Card.MakePdf(1);
-            byte[] before = File.ReadAllBytes(pdf);
 
-            var first = Card.Run(card, Card.SignArgs(pdf, serial, pin: "9999"));
-            Assert.Equal(-1 & 0xff, first.Item1);
+            var first = Fails(pdf, "CKR_PIN_INCORRECT", () => Card.Run(card, Card.SignArgs(pdf, serial, pin: "9999")));
             Assert.Contains("Sign Failed with error : ", first.Item2);
-            Assert.Contains("CKR_PIN_INCORRECT", first.Item2);
             Assert.DoesNotContain("eTPKCS11", first.Item2);
             string record = Path.Combine(first.Item3, serial + ".txt");
             string line = File.ReadAllLines(record).Single();
             Assert.Matches("^[A-Za-z0-9+/=]+:[A-Za-z0-9+/=]+$", line);
             Assert.DoesNotContain("9999", line);
 
-            var again = Card.RunIn(first.Item3, card, Card.SignArgs(pdf, serial, pin: "9999"));
-            Assert.Equal(-1 & 0xff, again.Item1);
-            Assert.Contains("CKR_PIN_INCORRECT", again.Item2);
-            Assert.Equal(before, File.ReadAllBytes(pdf));
+            Fails(pdf, "CKR_PIN_INCORRECT", () => Card.RunIn(first.Item3, card, Card.SignArgs(pdf, serial, pin: "9999")));
 
             var right = Card.RunIn(first.Item3, card, Card.SignArgs(pdf, serial));
             Assert.Equal(0, right.Item1);
@@ -131,11 +126,7 @@ namespace ZalmeTra.Tests
             string none = Card.NewDir();
             Card.Make(none, "card", "1234", "Test Signer", "Test Org", "");
             string unsigned = Card.MakePdf(1);
-            byte[] before = File.ReadAllBytes(unsigned);
-            r = Card.Run(none, Card.SignArgs(unsigned, serial));
-            Assert.Equal(-1 & 0xff, r.Item1);
-            Assert.Contains("No certificate was found on the smart card.", r.Item2);
-            Assert.Equal(before, File.ReadAllBytes(unsigned));
+            Fails(unsigned, "No certificate was found on the smart card.", () => Card.Run(none, Card.SignArgs(unsigned, serial)));
         }
 
         [Fact]
@@ -144,12 +135,8 @@ namespace ZalmeTra.Tests
             string card = Card.NewDir();
             string serial = Card.Make(card, "card", "1234", "Test Signer", "Test Org");
             string pdf = Card.MakePdf(1);
-            byte[] before = File.ReadAllBytes(pdf);
-            var r = Card.Run(card, Card.SignArgs(pdf, serial, relative: "1"));
 
-            Assert.Equal(-1 & 0xff, r.Item1);
-            Assert.Contains("Wrong debenu unlock key", r.Item2);
-            Assert.Equal(before, File.ReadAllBytes(pdf));
+            Fails(pdf, "Wrong debenu unlock key", () => Card.Run(card, Card.SignArgs(pdf, serial, relative: "1")));
         }
 
         [Fact]
@@ -162,10 +149,19 @@ namespace ZalmeTra.Tests
 
             foreach (string[] bad in new[] { args.Take(18).ToArray(), notNumber })
             {
-                var r = Card.Run(Card.NewDir(), bad);
-                Assert.Equal(-1 & 0xff, r.Item1);
-                Assert.Contains("Sign Failed with error : ", r.Item2);
+                Fails(pdf, "Sign Failed with error : ", () => Card.Run(Card.NewDir(), bad));
             }
+        }
+
+        /// <summary>Runs a sign that must exit with -1, say message and leave the PDF as it was.</summary>
+        static Tuple<int, string, string> Fails(string pdf, string message, Func<Tuple<int, string, string>> run)
+        {
+            byte[] before = File.ReadAllBytes(pdf);
+            var r = run();
+            Assert.Equal(-1 & 0xff, r.Item1);
+            Assert.Contains(message, r.Item2);
+            Assert.Equal(before, File.ReadAllBytes(pdf));
+            return r;
         }
 
         static string RedImage()
