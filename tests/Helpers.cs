@@ -31,7 +31,10 @@ namespace ZalmeTra.Tests
             return dir;
         }
 
-        /// <summary>Adds a token to dir and returns its serial; no certificate when cn is "".</summary>
+        /// <summary>
+        /// Adds a token to dir and returns its serial; no certificate when cn is "". This process's
+        /// SOFTHSM2_CONF then points at dir.
+        /// </summary>
         public static string Make(string dir, string label, string pin = "1234", string cn = "", string org = "", string modules = "asepkcs.dll eTPKCS11.dll")
         {
             var psi = new ProcessStartInfo("bash", Quote(Path.Combine(Root, "stubs", "make-card.sh"), dir, label, pin, cn, org));
@@ -127,15 +130,14 @@ namespace ZalmeTra.Tests
         /// <summary>Whether the pixel at x, y (points from the upper left) of page (1-based) is red.</summary>
         public static bool IsRed(string pdf, int page, int x, int y)
         {
-            string p = page.ToString();
-            var psi = new ProcessStartInfo("sh", "-c \"pdftoppm -r 72 -f " + p + " -l " + p + $" -x {x} -y {y} -W 1 -H 1 '{pdf}' | od -An -tu1\"");
+            var psi = new ProcessStartInfo("sh", Quote("-c", $"pdftoppm -r 72 -f {page} -l {page} -x {x} -y {y} -W 1 -H 1 \"$0\" | od -An -tu1", pdf));
             int[] rgb = Exec(psi).Item2.Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries).Reverse().Take(3).Reverse().Select(int.Parse).ToArray();
             return rgb[0] > 200 && rgb[1] < 80 && rgb[2] < 80;
         }
 
         public static string Text(string pdf, int page)
         {
-            return Exec(new ProcessStartInfo("pdftotext", $"-f {page} -l {page} \"{pdf}\" -")).Item2;
+            return Exec(new ProcessStartInfo("pdftotext", Quote("-f", page.ToString(), "-l", page.ToString(), pdf, "-"))).Item2;
         }
 
         /// <summary>The /Rect of every signature widget, by page (1-based).</summary>
