@@ -84,6 +84,7 @@ namespace ZalmeTra
                 // Overwritten inside the loop, so this first value only matters if the list is
                 // empty, and that case has already thrown.
                 Slot slot = slots[0];
+                bool bMatched = false;
                 //if token is specified
                 foreach (Slot slot1 in slots)
                 {
@@ -98,6 +99,7 @@ namespace ZalmeTra
                             // matches, the method returns an empty collection.
                             if (_smartCardSN == TokInfo.SerialNumber)
                             {
+                                bMatched = true;
                                 // The rejected-PIN file sits next to the entry executable and is
                                 // named after the token serial, for example "1234.txt" for serial
                                 // "1234". Each card therefore keeps its own record.
@@ -189,11 +191,13 @@ namespace ZalmeTra
                     catch (Exception ex)
                     {
                         // Errors on other slots are swallowed so the search goes on to the next
-                        // token. An incorrect PIN is the exception: it is rethrown so the caller
-                        // sees it and no further logins are tried.
+                        // token. An error on the matching token, an incorrect PIN among them, is
+                        // rethrown so the caller sees it and no further logins are tried.
                         Pkcs11Exception pkcs11ex = ex as Pkcs11Exception;
 
                         if (pkcs11ex != null && pkcs11ex.RV == CKR.CKR_PIN_INCORRECT)
+                            throw;
+                        if (bMatched)
                             throw;
                     }
                 }
@@ -625,6 +629,7 @@ namespace ZalmeTra
                     // Get list of slots with inserted tokens 
                     List<Slot> slots = pkcs11.GetSlotList(Net.Pkcs11Interop.Common.SlotsType.WithTokenPresent);
                     Slot slot = slots[0];
+                    bool bMatched = false;
                     //if token is specified
                     foreach (Slot slot1 in slots)
                     {
@@ -638,6 +643,7 @@ namespace ZalmeTra
                                 //I check if token is the one we need
                                 if (_smartCardSN == TokInfo.SerialNumber)
                                 {
+                                    bMatched = true;
                                     string TempPIN = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
                                     // Name of file recording the last rejected PIN
                                     string FileName1 = _smartCardSN + ".txt";
@@ -680,6 +686,9 @@ namespace ZalmeTra
                                             sw.Close();
                                             throw new Exception("The card cannot be accessed because the wrong PIN was presented");
                                         }
+                                        // Any other failure of the check or the login stops the
+                                        // signing too.
+                                        throw;
                                     }
 
                                     List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>();
@@ -732,13 +741,16 @@ namespace ZalmeTra
                                     continue;
                                 }
                             }
-                            // Reached only for the matching token when no key matched. Its
-                            // exceptions are swallowed by the catch below, so the method ends at
-                            // "Private key was not found."
+                            // Reached only for the matching token when no key matched, so the
+                            // method ends at "Private key was not found."
                             break;
                         }
                         catch (Exception ex)
                         {
+                            // Errors on other slots are swallowed so the search goes on; an error
+                            // on the matching token is the real cause and reaches the caller.
+                            if (bMatched)
+                                throw;
                         }
                     }
                 }

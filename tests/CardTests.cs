@@ -133,7 +133,9 @@ namespace ZalmeTra.Tests
 
             Exception e = Assert.ThrowsAny<Exception>(() => signature.ApplySignature(Data, Sha256));
 
-            Assert.StartsWith("PKCS#11 signature cannot be performed: ", e.Message);
+            Assert.Equal("PKCS#11 signature cannot be performed: The card cannot be accessed because the wrong PIN was presented", e.Message);
+            // The recorded PIN is refused again with the same cause.
+            Assert.Equal(e.Message, Assert.ThrowsAny<Exception>(() => signature.ApplySignature(Data, Sha256)).Message);
             string line = File.ReadAllLines(file).Single();
             File.Delete(file);
             Assert.Matches("^[A-Za-z0-9+/=]+:[A-Za-z0-9+/=]+$", line);
