@@ -116,12 +116,15 @@ namespace ZalmeTra
 
         /// <summary>
         /// This writes the selected card's serial|subject tag to standard output so a calling
-        /// process can read it.
+        /// process can read it. With no card listed nothing is written.
         /// </summary>
         private void btnOK_Click(object sender, EventArgs e)
         {
-            SN = tabCards.SelectedTab.Tag.ToString();
-            Console.WriteLine(SN);
+            if (tabCards.SelectedTab != null)
+            {
+                SN = tabCards.SelectedTab.Tag.ToString();
+                Console.WriteLine(SN);
+            }
             this.Close();
         }
 

@@ -45,6 +45,16 @@ namespace ZalmeTra.Tests
                 tabs.SelectedIndex = 1;
                 ((Button)form.AcceptButton).PerformClick();
                 Assert.Equal(order[1] + "|" + (order[1] == a ? "Alpha" : "Beta"), output.ToString().Trim());
+
+                // With no card listed, OK closes the window and prints nothing.
+                Card.Make(Card.NewDir(), "none");
+                var empty = new frmAddCard();
+                empty.Show();
+                Application.DoEvents();
+                output.GetStringBuilder().Clear();
+                ((Button)empty.AcceptButton).PerformClick();
+                Assert.True(empty.IsDisposed);
+                Assert.Equal("", output.ToString());
             }
             finally
             {
