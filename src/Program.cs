@@ -266,15 +266,15 @@ namespace ZalmeTra
                 nHeightDbl = nHeightDbl * nlRatio;
                 nWidthDbl = nWidthDbl * nlRatio;
             }
-            short ileft = Convert.ToInt16(nLeft);
+            short ileft = Convert.ToInt16(nLeftDbl);
             // The caller measures top from the upper edge, and the rectangle is measured from the
             // bottom, so for a page height of 842, top 100 and height 50 the bottom edge is at
             // 692. Values above 32767 throw OverflowException.
-            short iTop = (Convert.ToInt16(size.Y - Convert.ToInt16(nTop) - Convert.ToInt16(nHeight)));
-            short iWidth = Convert.ToInt16(nWidth);
-            short iHeight = Convert.ToInt16(nHeight);
+            short iTop = (Convert.ToInt16(size.Y - Convert.ToInt16(nTopDbl) - Convert.ToInt16(nHeightDbl)));
+            short iWidth = Convert.ToInt16(nWidthDbl);
+            short iHeight = Convert.ToInt16(nHeightDbl);
 
-            signature.SignatureAdvancedPosition = new Rectangle(ileft, iTop, Convert.ToInt16(nWidth), Convert.ToInt16(nHeight));
+            signature.SignatureAdvancedPosition = new Rectangle(ileft, iTop, iWidth, iHeight);
 
 
             // Reason, location, text and image are only set when the box is visible.
