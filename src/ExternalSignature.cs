@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
-using System.Runtime.InteropServices;
 
-using System.Reflection;
 using System.IO;
 
 using SignLib.Certificates;
@@ -16,7 +12,6 @@ using Org.BouncyCastle.Asn1;
 
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
-using Net.Pkcs11Interop.HighLevelAPI.MechanismParams;
 
 namespace ZalmeTra
 {
@@ -161,7 +156,6 @@ namespace ZalmeTra
                                     // written to the file again with a new salt.
                                     throw;
                                 }
-                                SlotInfo slotInfo = slot.GetSlotInfo();
                                 List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>();
                                 objectAttributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
                                 objectAttributes.Add(new ObjectAttribute(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
@@ -173,8 +167,6 @@ namespace ZalmeTra
 
                                     // Get byte[] value from certificateHandle 
                                     byte[] CertificateByteArray = session.GetAttributeValue(certificateHandle, CertToSelect)[0].GetValueAsByteArray();
-                                    
-                                    string test = certificateHandle.ToString();
                                     
                                     certificateCollection.Add(new X509Certificate2(CertificateByteArray)); 
                                 } 
@@ -361,7 +353,6 @@ namespace ZalmeTra
         /// </summary>
         public bool Checkpkcs11LibraryPath(string libPath)
         {
-            X509Certificate2Collection certificateCollection = new X509Certificate2Collection();
             _pkcs11LibraryPath = libPath;
             using (Pkcs11 pkcs11 = new Pkcs11(_pkcs11LibraryPath, Net.Pkcs11Interop.Common.AppType.MultiThreaded))
             {
@@ -369,10 +360,6 @@ namespace ZalmeTra
                 // Check if PKCS#11 slots are present 
                 if (pkcs11.GetSlotList(Net.Pkcs11Interop.Common.SlotsType.WithTokenPresent).Count == 0)
                     throw new CryptographicException("PKCS#11 smart card is not present.");
-                // Get list of slots with inserted tokens 
-                List<Slot> slots = pkcs11.GetSlotList(Net.Pkcs11Interop.Common.SlotsType.WithTokenPresent);
-                Slot slot = slots[0];
-
             }
             return true;
         }
@@ -390,7 +377,7 @@ namespace ZalmeTra
                 ExternalSignature Token = new ExternalSignature(libpath);
                 MyList = Token.GetSmartCards(libpath);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -401,7 +388,7 @@ namespace ZalmeTra
                 ExternalSignature Token = new ExternalSignature(libpath);
                 MyList1 = Token.GetSmartCards(libpath);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -521,7 +508,7 @@ namespace ZalmeTra
                             if (certificateCollection.Count == 0) continue;
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         continue;
                     }
@@ -599,7 +586,7 @@ namespace ZalmeTra
                         }
                         
                     }
-                    catch ( Exception ex)
+                    catch (Exception)
                     {
 
                     }
@@ -745,7 +732,7 @@ namespace ZalmeTra
                             // method ends at "Private key was not found."
                             break;
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             // Errors on other slots are swallowed so the search goes on; an error
                             // on the matching token is the real cause and reaches the caller.

@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Security.Cryptography;
 
 namespace ZalmeTra
 {
@@ -23,7 +20,6 @@ namespace ZalmeTra
                     DateTime date = DateTime.Now;
 
                     msg = date.ToString() + " " + msg;
-                    string path = Process.GetCurrentProcess().MainModule.FileName;
                     // The log file sits beside the executable and is created on first use.
                     string sLogFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\ZalmeTra.log";
                     if (File.Exists(sLogFile) == false)
