@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
@@ -55,7 +54,7 @@ namespace ZalmeTra
 
                     // Index 2 is the PIN, which Sign reads from args[2], so it is left out of the
                     // log line.
-                    for (int i = 0; i < args.Count(); i++)
+                    for (int i = 0; i < args.Length; i++)
                     {
                         if (i != 2)
                         {
@@ -80,21 +79,19 @@ namespace ZalmeTra
                 }
                 catch (Exception e)
                 {
-                    Log.Write2Log("Sign Failed with error : " + e.Message.ToString());
-                    System.Console.WriteLine("Sign Failed with error : " + e.Message.ToString());
+                    Log.Write2Log("Sign Failed with error : " + e.Message);
+                    System.Console.WriteLine("Sign Failed with error : " + e.Message);
                     Environment.Exit(-1);
                 }
             }
         }
 
         /// <summary>
-        /// The type parameter is named X509Certificate2 and hides the framework type, so the value
-        /// is cast through object and the framework type is written out in full. A non-certificate
-        /// argument writes nothing.
+        /// A non-certificate argument writes nothing.
         /// </summary>
-        public static void WriteToBinaryFile<X509Certificate2>(X509Certificate2 objectToWrite, bool append = false)
+        public static void WriteToBinaryFile<T>(T objectToWrite, bool append = false)
         {
-            var certificate = (object)objectToWrite as System.Security.Cryptography.X509Certificates.X509Certificate;
+            var certificate = objectToWrite as X509Certificate;
             if (certificate == null) return;
 
             // Without append, each call replaces cer.txt with the raw certificate bytes.
@@ -106,16 +103,15 @@ namespace ZalmeTra
         }
 
         /// <summary>
-        /// This has the same name hiding as WriteToBinaryFile. It returns the default value, null
-        /// for the certificate type, when cer.txt does not exist, and the caller treats that as a
-        /// cache miss.
+        /// It returns the default value, null for the certificate type, when cer.txt does not
+        /// exist, and the caller treats that as a cache miss.
         /// </summary>
-        public static X509Certificate2 ReadFromBinaryFile<X509Certificate2>()
+        public static T ReadFromBinaryFile<T>()
         {
-            if (File.Exists(sCerPath) == false) return default(X509Certificate2);
+            if (File.Exists(sCerPath) == false) return default(T);
 
             byte[] rawData = File.ReadAllBytes(sCerPath);
-            return (X509Certificate2)(object)new System.Security.Cryptography.X509Certificates.X509Certificate2(rawData);
+            return (T)(object)new X509Certificate2(rawData);
         }
 
         /// <summary>
@@ -256,25 +252,25 @@ namespace ZalmeTra
                 sObj.LoadFromFile(sPath, "");
 
                 sObj.SelectPage(nPage);
-                double PdfRefViwer = sObj.PageHeight();
+                double pageHeight = sObj.PageHeight();
                 sObj.PageWidth();
-                int nDocViwer = 841;
+                int viewerPageHeight = 841;
 
-                double nlRatio = PdfRefViwer / nDocViwer;
-                nLeftDbl = nLeftDbl * nlRatio;
-                nTopDbl = nTopDbl * nlRatio;
-                nHeightDbl = nHeightDbl * nlRatio;
-                nWidthDbl = nWidthDbl * nlRatio;
+                double ratio = pageHeight / viewerPageHeight;
+                nLeftDbl = nLeftDbl * ratio;
+                nTopDbl = nTopDbl * ratio;
+                nHeightDbl = nHeightDbl * ratio;
+                nWidthDbl = nWidthDbl * ratio;
             }
-            short ileft = Convert.ToInt16(nLeftDbl);
+            short iLeft = Convert.ToInt16(nLeftDbl);
             // The caller measures top from the upper edge, and the rectangle is measured from the
             // bottom, so for a page height of 842, top 100 and height 50 the bottom edge is at
             // 692. Values above 32767 throw OverflowException.
-            short iTop = (Convert.ToInt16(size.Y - Convert.ToInt16(nTopDbl) - Convert.ToInt16(nHeightDbl)));
+            short iTop = Convert.ToInt16(size.Y - Convert.ToInt16(nTopDbl) - Convert.ToInt16(nHeightDbl));
             short iWidth = Convert.ToInt16(nWidthDbl);
             short iHeight = Convert.ToInt16(nHeightDbl);
 
-            signature.SignatureAdvancedPosition = new Rectangle(ileft, iTop, iWidth, iHeight);
+            signature.SignatureAdvancedPosition = new Rectangle(iLeft, iTop, iWidth, iHeight);
 
 
             // Reason, location, text and image are only set when the box is visible.
@@ -340,13 +336,13 @@ namespace ZalmeTra
                     signature.TextDirection = SignLib.Pdf.TextDirection.TextLeftToRight;
                 }
             }
-            bool bfound = false;
+            bool bFound = false;
 
             try
             {
                 Console.WriteLine("GetCardCertificate with asepkcs.dll");
                 GetCardCertificate("c:\\Windows\\System32\\asepkcs.dll");
-                bfound = true;
+                bFound = true;
             }
             catch (Exception e)
             {
@@ -361,13 +357,13 @@ namespace ZalmeTra
                 }
             }
 
-            if (!bfound)
+            if (!bFound)
             {
                 try
                 {
                     Console.WriteLine("GetCardCertificate with eTPKCS11.dll");
                     GetCardCertificate("c:\\Windows\\System32\\eTPKCS11.dll");
-                    bfound = true;
+                    bFound = true;
                 }
                 catch (Exception)
                 {
