@@ -50,8 +50,9 @@ namespace ZalmeTra
         }
 
         /// <summary>
-        /// Must be set before ApplySignature or ApplySignature1 is called. The key is chosen as the
-        /// one whose CKA_ID equals the CKA_ID of the token certificate with this thumbprint.
+        /// Must be set before ApplySignature or ApplySignatureWithoutPinCheck is called. The key is
+        /// chosen as the one whose CKA_ID equals the CKA_ID of the token certificate with this
+        /// thumbprint.
         /// </summary>
         public X509Certificate2 PKCS11SignatureCertificate { get; set; }
 
@@ -76,20 +77,16 @@ namespace ZalmeTra
                 // Get list of slots with inserted tokens 
                 List<Slot> slots = pkcs11.GetSlotList(Net.Pkcs11Interop.Common.SlotsType.WithTokenPresent); 
                 
-                // Overwritten inside the loop, so this first value only matters if the list is
-                // empty, and that case has already thrown.
-                Slot slot = slots[0];
                 bool bMatched = false;
                 //if token is specified
-                foreach (Slot slot1 in slots)
+                foreach (Slot slot in slots)
                 {
-                    slot = slot1;
                     try
                     {
                         // Open PKCS#11 session 
                         using (Net.Pkcs11Interop.HighLevelAPI.Session session = slot.OpenSession(Net.Pkcs11Interop.Common.SessionType.ReadOnly))
                         {
-                            TokenInfo TokInfo = slot1.GetTokenInfo();
+                            TokenInfo TokInfo = slot.GetTokenInfo();
                             // Only the token whose serial equals _smartCardSN is read. If no token
                             // matches, the method returns an empty collection.
                             if (_smartCardSN == TokInfo.SerialNumber)
@@ -98,11 +95,11 @@ namespace ZalmeTra
                                 // The rejected-PIN file sits next to the entry executable and is
                                 // named after the token serial, for example "1234.txt" for serial
                                 // "1234". Each card therefore keeps its own record.
-                                string TempPIN = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
+                                string exeFolder = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
                                 // Name of file recording the last rejected PIN
-                                string FileName1 = _smartCardSN + ".txt";
+                                string fileName = _smartCardSN + ".txt";
                                 // Get exsisting file's full path
-                                string localFile = Path.Combine(TempPIN, FileName1);
+                                string localFile = Path.Combine(exeFolder, fileName);
                                 try
                                 {
                                     if (File.Exists(localFile) == true)
@@ -202,7 +199,7 @@ namespace ZalmeTra
         /// Logs in to the token with the configured serial, or to the first token if none matches,
         /// and returns all of its X.509 certificates. It does not check or record rejected PINs.
         /// </summary>
-        public X509Certificate2Collection GetCertificatesFromSmartCard1()
+        public X509Certificate2Collection GetCertificatesFromSmartCardWithoutPinCheck()
         {
 
             X509Certificate2Collection certificateCollection = new X509Certificate2Collection();
@@ -220,12 +217,12 @@ namespace ZalmeTra
                 // The fallback is the first slot: if no serial matches, that token is used.
                 Slot slot = slots[0];
                 //if token is specified
-                foreach (Slot slot1 in slots)
+                foreach (Slot candidate in slots)
                 {
-                    TokenInfo TokInfo = slot1.GetTokenInfo();
+                    TokenInfo TokInfo = candidate.GetTokenInfo();
                     if (TokInfo.SerialNumber == _smartCardSN)
                     {
-                        slot = slot1;
+                        slot = candidate;
                         break;
                     }
                 }
@@ -259,7 +256,7 @@ namespace ZalmeTra
         /// without the rejected-PIN check. Any failure is wrapped in a new Exception that keeps
         /// only the message.
         /// </summary>
-        public byte[] ApplySignature1(byte[] dataToSign, Oid oid)
+        public byte[] ApplySignatureWithoutPinCheck(byte[] dataToSign, Oid oid)
         {
             try
             {
@@ -274,11 +271,11 @@ namespace ZalmeTra
 
                     Slot slot = slots[0];
                     //if token is specified
-                    foreach (Slot slot1 in slots)
+                    foreach (Slot candidate in slots)
                     {
-                        if (slot1.GetTokenInfo().SerialNumber == _smartCardSN)
+                        if (candidate.GetTokenInfo().SerialNumber == _smartCardSN)
                         {
-                            slot = slot1;
+                            slot = candidate;
                             break;
                         }
                     }
@@ -309,12 +306,12 @@ namespace ZalmeTra
                                 break;
                             }
                         }
-                        List<ObjectAttribute> objectAttributes1 = new List<ObjectAttribute>();
-                        objectAttributes1.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
+                        List<ObjectAttribute> keyAttributes = new List<ObjectAttribute>();
+                        keyAttributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
                         List<Net.Pkcs11Interop.Common.CKA> KeyIDToSelect = new List<Net.Pkcs11Interop.Common.CKA>();
                         KeyIDToSelect.Add(Net.Pkcs11Interop.Common.CKA.CKA_ID);
                         // Look for the private key that corresponds to the certificate
-                        foreach (ObjectHandle pkobj in session.FindAllObjects(objectAttributes1))
+                        foreach (ObjectHandle pkobj in session.FindAllObjects(keyAttributes))
                         {
                             // If no certificate matched, privateKeyID is still null. No hex string
                             // equals null, so no key is selected and "Private key was not found."
@@ -322,18 +319,15 @@ namespace ZalmeTra
                             if (ConvertUtils.BytesToHexString(session.GetAttributeValue(pkobj, KeyIDToSelect)[0].GetValueAsByteArray()) == privateKeyID)
                             {
                                 // Hash file and create data for signing
-                                byte[] hashToComput = null;
-                                byte[] hashToSignBytes = null;
-
-                                hashToComput = ComputeDigest(dataToSign, oid.Value);
+                                byte[] digest = ComputeDigest(dataToSign, oid.Value);
                                 // CKM_RSA_PKCS only pads and signs what it is given. The data must
                                 // therefore already be a DER DigestInfo holding the hash OID and
                                 // the digest, as PKCS#1 v1.5 requires.
-                                hashToSignBytes = CreateDigestInfo(hashToComput, oid.Value);
+                                byte[] digestInfo = CreateDigestInfo(digest, oid.Value);
 
                                 // Create mehanism without diggest, because we computed digest prior to singing
                                 Net.Pkcs11Interop.HighLevelAPI.Mechanism mechanism = new Net.Pkcs11Interop.HighLevelAPI.Mechanism(Net.Pkcs11Interop.Common.CKM.CKM_RSA_PKCS);
-                                return session.Sign(mechanism, pkobj, hashToSignBytes);
+                                return session.Sign(mechanism, pkobj, digestInfo);
                             }
                         }
                     }
@@ -351,7 +345,7 @@ namespace ZalmeTra
         /// new path stays set even if loading throws. Returns true when the module loads and at
         /// least one token is present; otherwise it throws.
         /// </summary>
-        public bool Checkpkcs11LibraryPath(string libPath)
+        public bool CheckPkcs11LibraryPath(string libPath)
         {
             _pkcs11LibraryPath = libPath;
             using (Pkcs11 pkcs11 = new Pkcs11(_pkcs11LibraryPath, Net.Pkcs11Interop.Common.AppType.MultiThreaded))
@@ -370,33 +364,33 @@ namespace ZalmeTra
         public static List<SmartCard> GetCards()
         {
             // List of cards
-            List<SmartCard> MyList = new List<SmartCard>();
+            List<SmartCard> cards = new List<SmartCard>();
             try
             {
                 String libpath = "c:\\Windows\\System32\\asepkcs.dll";
-                ExternalSignature Token = new ExternalSignature(libpath);
-                MyList = Token.GetSmartCards(libpath);
+                ExternalSignature signature = new ExternalSignature(libpath);
+                cards = signature.GetSmartCards(libpath);
             }
             catch (Exception)
             {
 
             }
-            List<SmartCard> MyList1 = new List<SmartCard>();
+            List<SmartCard> secondCards = new List<SmartCard>();
             try
             {
                 String libpath = "c:\\Windows\\System32\\eTPKCS11.dll";
-                ExternalSignature Token = new ExternalSignature(libpath);
-                MyList1 = Token.GetSmartCards(libpath);
+                ExternalSignature signature = new ExternalSignature(libpath);
+                secondCards = signature.GetSmartCards(libpath);
             }
             catch (Exception)
             {
 
             }
-            if (MyList1.Count > 0 )
+            if (secondCards.Count > 0 )
             {
-                MyList.AddRange(MyList1);
+                cards.AddRange(secondCards);
             }
-            return MyList;
+            return cards;
         }
         /// <summary>
         /// Reads token and certificate data of all inserted smart cards through the given PKCS#11 library.
@@ -405,7 +399,7 @@ namespace ZalmeTra
         public List<SmartCard> GetSmartCards( string pkcs11LibraryPath)
         {
             // List of cards
-            List<SmartCard> MyList = new List<SmartCard>();
+            List<SmartCard> cards = new List<SmartCard>();
             // List of certificates
             X509Certificate2Collection certificateCollection = new X509Certificate2Collection();
 
@@ -414,17 +408,15 @@ namespace ZalmeTra
                 // Check if PKCS#11 slots are present 
                 if (pkcs11.GetSlotList(Net.Pkcs11Interop.Common.SlotsType.WithTokenPresent).Count == 0)
                     // Return empry list
-                    return MyList;
+                    return cards;
 
                 // Get list of slots with inserted tokens 
                 List<Slot> slots = pkcs11.GetSlotList(Net.Pkcs11Interop.Common.SlotsType.WithTokenPresent);
 
-                Slot slot = slots[0];
                 //if token is specified
-                foreach (Slot slot1 in slots)
+                foreach (Slot slot in slots)
                 {
                     SmartCard card = new SmartCard();
-                    slot = slot1;
                     // Each token is judged by its own certificates.
                     certificateCollection.Clear();
                     try
@@ -432,7 +424,7 @@ namespace ZalmeTra
                         // Open PKCS#11 session 
                         using (Net.Pkcs11Interop.HighLevelAPI.Session session = slot.OpenSession(Net.Pkcs11Interop.Common.SessionType.ReadOnly))
                         {
-                            TokenInfo TokInfo = slot1.GetTokenInfo();
+                            TokenInfo TokInfo = slot.GetTokenInfo();
 
                             card.ManufacturerID = TokInfo.ManufacturerId;
                             card.Model = TokInfo.Model;
@@ -477,13 +469,11 @@ namespace ZalmeTra
                                 card.ValidFrom = CertFromData.NotBefore.ToString();
                                 card.ValidTo = CertFromData.NotAfter.ToString();
 
-                                X509Name ISSUERname = new X509Name(CertFromData.Issuer);
-                                string ISSUERorganizationNames = ISSUERname.GetValueList(X509Name.O).OfType<string>().FirstOrDefault();
-                                card.IssuerOrganization = ISSUERorganizationNames;
-                                string ISSUERcommonNames = ISSUERname.GetValueList(X509Name.CN).OfType<string>().FirstOrDefault();
-                                // Replaces the IssuerName set two lines above with the issuer's
+                                X509Name issuer = new X509Name(CertFromData.Issuer);
+                                card.IssuerOrganization = issuer.GetValueList(X509Name.O).OfType<string>().FirstOrDefault();
+                                // Replaces the IssuerName set above with the issuer's
                                 // first CN, or null when there is none.
-                                card.IssuerName = ISSUERcommonNames;
+                                card.IssuerName = issuer.GetValueList(X509Name.CN).OfType<string>().FirstOrDefault();
                                 // Subject from certificate
                                 var split = CertFromData.Subject.Split(',');
 
@@ -513,11 +503,11 @@ namespace ZalmeTra
                         continue;
                     }
 
-                    MyList.Add(card);
+                    cards.Add(card);
                 }
             }
 
-            return MyList;
+            return cards;
         }
         /// <summary>
         /// Compares serial numbers from smart card from PIN and smart card where certificate is.
@@ -543,18 +533,16 @@ namespace ZalmeTra
                 // Get list of slots with inserted tokens 
                 List<Slot> slots = pkcs11.GetSlotList(Net.Pkcs11Interop.Common.SlotsType.WithTokenPresent);
 
-                Slot slot = slots[0];
                 //if token is specified
-                foreach (Slot slot1 in slots)
+                foreach (Slot slot in slots)
                 {
-                    slot = slot1;
                     try
                     {
                         // Open PKCS#11 session 
                         using (Net.Pkcs11Interop.HighLevelAPI.Session session = slot.OpenSession(Net.Pkcs11Interop.Common.SessionType.ReadOnly))
                         {
                             session.Login(Net.Pkcs11Interop.Common.CKU.CKU_USER, sPin);
-                            TokenInfo TokInfo = slot1.GetTokenInfo();
+                            TokenInfo TokInfo = slot.GetTokenInfo();
 
                             myReturn = TokInfo.SerialNumber;
                             if (sCert.Length > 0)
@@ -615,27 +603,25 @@ namespace ZalmeTra
 
                     // Get list of slots with inserted tokens 
                     List<Slot> slots = pkcs11.GetSlotList(Net.Pkcs11Interop.Common.SlotsType.WithTokenPresent);
-                    Slot slot = slots[0];
                     bool bMatched = false;
                     //if token is specified
-                    foreach (Slot slot1 in slots)
+                    foreach (Slot slot in slots)
                     {
-                        slot = slot1;
                         try
                         {
                             // Open PKCS#11 session 
                             using (Net.Pkcs11Interop.HighLevelAPI.Session session = slot.OpenSession(Net.Pkcs11Interop.Common.SessionType.ReadOnly))
                             {
-                                TokenInfo TokInfo = slot1.GetTokenInfo();
+                                TokenInfo TokInfo = slot.GetTokenInfo();
                                 //I check if token is the one we need
                                 if (_smartCardSN == TokInfo.SerialNumber)
                                 {
                                     bMatched = true;
-                                    string TempPIN = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
+                                    string exeFolder = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
                                     // Name of file recording the last rejected PIN
-                                    string FileName1 = _smartCardSN + ".txt";
+                                    string fileName = _smartCardSN + ".txt";
                                     // Get exsisting file's full path
-                                    string localFile = Path.Combine(TempPIN, FileName1);
+                                    string localFile = Path.Combine(exeFolder, fileName);
                                     try
                                     {
                                         if (File.Exists(localFile) == true)
@@ -700,26 +686,23 @@ namespace ZalmeTra
                                             break;
                                         }
                                     }
-                                    List<ObjectAttribute> objectAttributes1 = new List<ObjectAttribute>();
-                                    objectAttributes1.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
+                                    List<ObjectAttribute> keyAttributes = new List<ObjectAttribute>();
+                                    keyAttributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
                                     List<Net.Pkcs11Interop.Common.CKA> KeyIDToSelect = new List<Net.Pkcs11Interop.Common.CKA>();
                                     KeyIDToSelect.Add(Net.Pkcs11Interop.Common.CKA.CKA_ID);
                                     // Check if for pk that corresponds to the pkc?
-                                    foreach (ObjectHandle pkobj in session.FindAllObjects(objectAttributes1))
+                                    foreach (ObjectHandle pkobj in session.FindAllObjects(keyAttributes))
                                     {
                                         if (ConvertUtils.BytesToHexString(session.GetAttributeValue(pkobj, KeyIDToSelect)[0].GetValueAsByteArray()) == privateKeyID)
                                         {
                                             // Hash file and create data for signing
-                                            byte[] hashToComput = null;
-                                            byte[] hashToSignBytes = null;
-                                            
-                                            hashToComput = ComputeDigest(dataToSign, oid.Value);
-                                            hashToSignBytes = CreateDigestInfo(hashToComput, oid.Value);
+                                            byte[] digest = ComputeDigest(dataToSign, oid.Value);
+                                            byte[] digestInfo = CreateDigestInfo(digest, oid.Value);
 
                                             // Create mehanism without diggest, because we computed digest prior to singing
                                             // Mehanisms are values defined in PKCS11 standard - specify how will the key that the PKCS11 provides be used?
                                             Net.Pkcs11Interop.HighLevelAPI.Mechanism mechanism = new Net.Pkcs11Interop.HighLevelAPI.Mechanism(Net.Pkcs11Interop.Common.CKM.CKM_RSA_PKCS);
-                                            return session.Sign(mechanism, pkobj, hashToSignBytes);
+                                            return session.Sign(mechanism, pkobj, digestInfo);
                                         }
                                     }
                                 }

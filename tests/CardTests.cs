@@ -80,7 +80,7 @@ namespace ZalmeTra.Tests
 
             Assert.Equal(withCert.Concat(withCert), cards.Select(c => c.TokenSerial));
             Assert.Equal(withCert.Select(s => "1").Concat(withCert.Select(s => "2")), cards.Select(c => c.CardType));
-            X509Certificate2 cert = new ExternalSignature(Card.Module, "1234", withCert[0]).GetCertificatesFromSmartCard1()[0];
+            X509Certificate2 cert = new ExternalSignature(Card.Module, "1234", withCert[0]).GetCertificatesFromSmartCardWithoutPinCheck()[0];
             SmartCard first = cards[0];
             string n = first.SubjectName.Substring("Signer".Length);
             Assert.Equal(new[] { "Signer" + n, "Org" + n, "Signer" + n, "Org" + n, cert.SerialNumber, cert.NotBefore.ToString(), cert.NotAfter.ToString(), "c" + n },
@@ -103,13 +103,13 @@ namespace ZalmeTra.Tests
         }
 
         [Fact]
-        public void Checkpkcs11LibraryPathLoadsModuleOrThrows()
+        public void CheckPkcs11LibraryPathLoadsModuleOrThrows()
         {
             Card.Make(Card.NewDir(), "a", "1234", "Alpha", "Org");
             var signature = new ExternalSignature("none");
 
-            Assert.True(signature.Checkpkcs11LibraryPath(Card.Module));
-            Assert.ThrowsAny<Exception>(() => signature.Checkpkcs11LibraryPath("/nonexistent/module.so"));
+            Assert.True(signature.CheckPkcs11LibraryPath(Card.Module));
+            Assert.ThrowsAny<Exception>(() => signature.CheckPkcs11LibraryPath("/nonexistent/module.so"));
         }
 
         [Fact]
@@ -121,10 +121,10 @@ namespace ZalmeTra.Tests
             string first = Card.SlotOrder(card)[0] == a ? "Alpha" : "Beta";
             var signature = new ExternalSignature(Card.Module, "1234", "no such serial");
 
-            X509Certificate2 cert = signature.GetCertificatesFromSmartCard1()[0];
+            X509Certificate2 cert = signature.GetCertificatesFromSmartCardWithoutPinCheck()[0];
             Assert.Equal(first, cert.GetNameInfo(X509NameType.SimpleName, false));
             signature.PKCS11SignatureCertificate = cert;
-            byte[] signed = signature.ApplySignature1(Data, Sha256);
+            byte[] signed = signature.ApplySignatureWithoutPinCheck(Data, Sha256);
 
             var verifier = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA256withRSA");
             verifier.Init(false, new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(cert.RawData).GetPublicKey());
@@ -137,7 +137,7 @@ namespace ZalmeTra.Tests
         {
             string card = Card.NewDir();
             string serial = Card.Make(card, "a", "1234", "Alpha", "Org");
-            X509Certificate2 cert = new ExternalSignature(Card.Module, "1234", serial).GetCertificatesFromSmartCard1()[0];
+            X509Certificate2 cert = new ExternalSignature(Card.Module, "1234", serial).GetCertificatesFromSmartCardWithoutPinCheck()[0];
             string file = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), serial + ".txt");
             var signature = new ExternalSignature(Card.Module, "9999", serial) { PKCS11SignatureCertificate = cert };
 
