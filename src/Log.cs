@@ -17,9 +17,7 @@ namespace ZalmeTra
             {
                 try
                 {
-                    DateTime date = DateTime.Now;
-
-                    msg = date.ToString() + " " + msg;
+                    msg = DateTime.Now.ToString() + " " + msg;
                     // The log file sits beside the executable and is created on first use.
                     string sLogFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\ZalmeTra.log";
                     if (File.Exists(sLogFile) == false)

@@ -49,7 +49,7 @@ namespace ZalmeTra
             this.tabCards.SelectedIndex = 0;
             this.tabCards.Size = new System.Drawing.Size(964, 503);
             this.tabCards.TabIndex = 0;
-            this.tabCards.DrawItem += new System.Windows.Forms.DrawItemEventHandler(this.tabControl1_DrawItem);
+            this.tabCards.DrawItem += new System.Windows.Forms.DrawItemEventHandler(this.tabCards_DrawItem);
             // 
             // tabPage1
             // 

@@ -91,7 +91,7 @@ namespace ZalmeTra
             return lv;
         }
 
-        private void tabControl1_DrawItem(object sender, DrawItemEventArgs e)
+        private void tabCards_DrawItem(object sender, DrawItemEventArgs e)
         {
             if (e.Index == this.tabCards.SelectedIndex)
             {
@@ -102,7 +102,7 @@ namespace ZalmeTra
                 //set the background color for all others
                 e.Graphics.FillRectangle(SystemBrushes.Control, e.Bounds);
             }
-            TabPage p = (TabPage)this.tabCards.TabPages[e.Index];
+            TabPage p = this.tabCards.TabPages[e.Index];
 
             //set the display position of the text in the tab header
             Point pt = new Point(e.Bounds.X + 2, e.Bounds.Y + 4);
