@@ -177,15 +177,11 @@ namespace ZalmeTra
                         // that do not match reach the continue above instead.
                         break;
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         // Errors on other slots are swallowed so the search goes on to the next
                         // token. An error on the matching token, an incorrect PIN among them, is
                         // rethrown so the caller sees it and no further logins are tried.
-                        Pkcs11Exception pkcs11ex = ex as Pkcs11Exception;
-
-                        if (pkcs11ex != null && pkcs11ex.RV == CKR.CKR_PIN_INCORRECT)
-                            throw;
                         if (bMatched)
                             throw;
                     }
